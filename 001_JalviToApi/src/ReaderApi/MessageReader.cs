@@ -17,6 +17,11 @@ namespace JalviTo.Api.ReaderApi
         private string _userName;
         private string _password;
 
+        /// <summary>
+        /// Gets or sets the gateway's scheme, host and optional port, with no path and no trailing slash.
+        /// </summary>
+        public string ServerAddress { get; set; } = "https://api2.textgateway.example";
+
         public MessageReader(string userName, string password)
         {
             _userName = userName;
@@ -78,7 +83,7 @@ namespace JalviTo.Api.ReaderApi
         {
             string query;
 
-            var builder = new UriBuilder("https://api2.textgateway.example/api/messages.xml");
+            var builder = new UriBuilder(ServerAddress + "/api/messages.xml");
 
             // Null credentials become empty values. A null destination is handled below by leaving
             // DESTADDR out.

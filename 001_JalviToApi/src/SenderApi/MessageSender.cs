@@ -22,6 +22,11 @@ namespace JalviTo.Api.SenderApi
         private string _userName;
         private string _password;
 
+        /// <summary>
+        /// Gets or sets the gateway's scheme, host and optional port, with no path and no trailing slash.
+        /// </summary>
+        public string ServerAddress { get; set; } = "https://api.textgateway.example";
+
         public MessageSender(string userName, string password)
         {
             _userName = userName;
@@ -92,7 +97,7 @@ namespace JalviTo.Api.SenderApi
         private Uri BuildUri(string sourceAddress, string destinationAddress, string message, bool requestDlr)
         {
             // Build URI
-            var builder = new UriBuilder("https://api.textgateway.example/bin/send.xml");
+            var builder = new UriBuilder(ServerAddress + "/bin/send.xml");
 
             string query;
             // A null destination or message makes EscapeDataString throw ArgumentNullException.

@@ -50,6 +50,11 @@ namespace JalviTo.Api.ReaderApi
         private string _password;
 
         /// <summary>
+        /// Gets or sets the gateway's scheme, host and optional port, with no path and no trailing slash.
+        /// </summary>
+        public string ServerAddress { get; set; } = "https://api2.jalvito.com";
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="MessageReader"/> class.
         /// </summary>
         /// <param name="userName">The API user's account name.</param>
@@ -182,7 +187,7 @@ namespace JalviTo.Api.ReaderApi
         {
             // Acknowledgement uses a different host and path from sending, and names the account
             // ACCOUNTNAME instead of USERNAME.
-            var uriBuilder = new UriBuilder("https://api2.jalvito.com/api/messages.xml/Ack");
+            var uriBuilder = new UriBuilder(ServerAddress + "/api/messages.xml/Ack");
 
             var userName = Uri.EscapeDataString(_userName ?? string.Empty);
             var password = Uri.EscapeDataString(_password ?? string.Empty);
@@ -205,7 +210,7 @@ namespace JalviTo.Api.ReaderApi
 
         private Uri BuildReaderUri(string destinationAddress, int maxMessageCount, bool ackMessages, bool messagesOnly, bool dlrsOnly)
         {
-            var uriBuilder = new UriBuilder("https://api2.jalvito.com/api/messages.xml");
+            var uriBuilder = new UriBuilder(ServerAddress + "/api/messages.xml");
 
             var userName = Uri.EscapeDataString(_userName ?? string.Empty);
             var password = Uri.EscapeDataString(_password ?? string.Empty);

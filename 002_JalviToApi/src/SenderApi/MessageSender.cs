@@ -32,6 +32,11 @@ namespace JalviTo.Api.SenderApi
         private string _password;
 
         /// <summary>
+        /// Gets or sets the gateway's scheme, host and optional port, with no path and no trailing slash.
+        /// </summary>
+        public string ServerAddress { get; set; } = "https://api.jalvito.com";
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="MessageSender"/> class.
         /// </summary>
         /// <param name="userName">The API user's username.</param>
@@ -122,7 +127,7 @@ namespace JalviTo.Api.SenderApi
         private Uri BuildUri(string sourceAddress, string destinationAddress, string message, bool requestDlr)
         {
             // Credentials travel in the query string, so they appear in the full request URI.
-            var uriBuilder = new UriBuilder("https://api.jalvito.com/bin/send.xml");
+            var uriBuilder = new UriBuilder(ServerAddress + "/bin/send.xml");
 
             string queryData;
             // A null destination or message makes EscapeDataString throw ArgumentNullException;
