@@ -28,14 +28,15 @@ namespace JalviToApi.Example
 
             var reader = new MessageReader(userName, password) { ServerAddress = server };
             var results = reader.ReadMessages(100, false);
-            foreach (var message in results.Messages ?? new Message[0])
+            var messages = results.Messages ?? new Message[0];
+            foreach (var message in messages)
             {
                 Console.WriteLine($"  Message ID: {message.MessageId}, storage ID: {message.MbStorageId}, receipt: {message.Dlr}, from {message.SourceAddr} to {message.DestAddr}: {message.MessageContents}");
             }
 
             Console.WriteLine($"Response Status: {results.StatusCode} - {results.StatusMessage}");
 
-            var ack = reader.AckMessages((results.Messages ?? new Message[0]).Select(m => m.MbStorageId).ToArray());
+            var ack = reader.AckMessages(messages.Select(m => m.MbStorageId).ToArray());
             Console.WriteLine($"Acknowledged: {ack.AckCount}");
         }
     }

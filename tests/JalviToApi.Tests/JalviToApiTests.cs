@@ -26,6 +26,9 @@ namespace JalviToApi.Tests
         private readonly Gateway _gateway;
         private readonly string _serverAddress;
 
+        /// <summary>
+        /// Starts the stand-in gateway on a free port for one test.
+        /// </summary>
         public JalviToApiTests()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -36,6 +39,9 @@ namespace JalviToApi.Tests
             _gateway = new Gateway(port, new[] { $"alice:secret:{Alice}:10", $"bob:hunter2:{Bob}:5" });
         }
 
+        /// <summary>
+        /// Stops the stand-in gateway.
+        /// </summary>
         public void Dispose()
         {
             _gateway.Dispose();
