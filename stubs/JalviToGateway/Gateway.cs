@@ -22,7 +22,7 @@ namespace JalviToGateway
         /// <summary>
         /// The price of one message, taken off the sender's balance.
         /// </summary>
-        public const decimal MessagePrice = 0.05m;
+        private const decimal MessagePrice = 0.05m;
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly List<Account> _accounts = new List<Account>();
