@@ -204,8 +204,7 @@ namespace JalviTo.Api.ReaderApi
             }
 
             uriBuilder.Query = queryData.ToString();
-            var uri = uriBuilder.Uri;
-            return uri;
+            return uriBuilder.Uri;
         }
 
         private Uri BuildReaderUri(string destinationAddress, int maxMessageCount, bool ackMessages, bool messagesOnly, bool dlrsOnly)
@@ -243,8 +242,7 @@ namespace JalviTo.Api.ReaderApi
             }
 
             uriBuilder.Query = queryData;
-            var uri = uriBuilder.Uri;
-            return uri;
+            return uriBuilder.Uri;
         }
     }
 }

@@ -158,8 +158,7 @@ namespace JalviTo.Api.SenderApi
             // The query is already escaped; UriBuilder must not escape it again, so each value is
             // escaped on its own above.
             uriBuilder.Query = queryData;
-            var uri = uriBuilder.Uri;
-            return uri;
+            return uriBuilder.Uri;
         }
     }
 }
